@@ -1,0 +1,70 @@
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Prism.Dialogs;
+using Prism.Events;
+using Prism.Ioc;
+using SDM.Core.Abstractions;
+using SDM.Core.Cfg;
+using SDM.Flow.Abstractions;
+using SDM.Plugin.SDK.Registration;
+using SDM.UI.Foundation.Localization;
+
+// The install layout, the public key and SDM_INSTALL_ROOT belong to the test program's folder, so
+// the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Plugin.Platform.Update.Tests;
+
+/// <summary>
+/// The host's part, as the shell does it: the stand-in host services in a container over a
+/// storage root of its own, then the module's RegisterTypes and OnInitialized.
+/// </summary>
+internal sealed class TestHost : IDisposable
+{
+    public TestHost(string? updateBaseUrl = null)
+    {
+        Root = Directory.CreateTempSubdirectory("sdm-update-").FullName;
+        Paths = new StoragePathService(Root);
+        if (updateBaseUrl != null)
+        {
+            Directory.CreateDirectory(Paths.GetCfgRootPath());
+            File.WriteAllText(
+                Path.Combine(Paths.GetCfgRootPath(), "App.json"),
+                JsonConvert.SerializeObject(new { UpdateBaseUrl = updateBaseUrl }));
+        }
+
+        var services = new ServiceCollection();
+        services.AddSingleton<IStoragePathService>(Paths);
+        services.AddSingleton<ICfgFile, JsonCfgFile>();
+        services.AddSingleton<ILogService>(new FileLogService(Path.Combine(Root, "Logs", "sdm.log")));
+        services.AddSingleton<ICriticalOperationRegistry>(CriticalOperations);
+        services.AddSingleton<IFlowSystem>(Flow);
+        services.AddSingleton<IEventAggregator, EventAggregator>();
+        services.AddSingleton<ILocalizationService, LocalizationService>();
+        services.AddSingleton<IDialogService, NoDialogs>();
+        Container.Populate(services);
+
+        var module = new UpdateModule();
+        module.RegisterTypes(Container);
+        module.OnInitialized(Container);
+    }
+
+    public string Root { get; }
+    public StoragePathService Paths { get; }
+    public ServiceContainer Container { get; } = new();
+    public FlowSystem Flow { get; } = new();
+    public CriticalOperationRegistry CriticalOperations { get; } = new();
+
+    public void Dispose()
+    {
+        Container.Dispose();
+        Directory.Delete(Root, recursive: true);
+    }
+
+    /// <summary>No dialog is shown in the tests; a confirmation is always declined.</summary>
+    private sealed class NoDialogs : IDialogService
+    {
+        public Task<DialogResult> ShowAsync(DialogKind kind, string message, string title) =>
+            Task.FromResult(new DialogResult(ButtonResult.Cancel));
+    }
+}
