@@ -5,6 +5,7 @@ using Prism.Events;
 using Prism.Ioc;
 using SDM.Core.Abstractions;
 using SDM.Core.Cfg;
+using SDM.Core.Update;
 using SDM.Flow.Abstractions;
 using SDM.Plugin.SDK.Registration;
 using SDM.UI.Foundation.Localization;
@@ -54,6 +55,29 @@ internal sealed class TestHost : IDisposable
     public ServiceContainer Container { get; } = new();
     public FlowSystem Flow { get; } = new();
     public CriticalOperationRegistry CriticalOperations { get; } = new();
+
+    /// <summary>The test program's folder, where the install layout is written.</summary>
+    public static string InstallRoot => AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+
+    /// <summary>
+    /// Makes the test program's folder the installed instance: install.json, installed-files.json
+    /// and SDM_INSTALL_ROOT pointing at it.
+    /// </summary>
+    public static void WriteInstall(string appVersion = "1.0.0", string? versionFloor = null)
+    {
+        File.WriteAllText(Path.Combine(InstallRoot, "install.json"), JsonConvert.SerializeObject(new InstallDescriptor
+        {
+            SchemaVersion = 1,
+            LayoutVersion = 1,
+            ProductId = "SDM.Runtime",
+            AppVersion = appVersion,
+            MonotonicVersionFloor = versionFloor,
+            InstallRoot = InstallRoot
+        }));
+        File.WriteAllText(Path.Combine(InstallRoot, "installed-files.json"), JsonConvert.SerializeObject(
+            new InstalledFileManifest { Product = "SDM.Runtime", Files = ["SDM.exe"] }));
+        Environment.SetEnvironmentVariable("SDM_INSTALL_ROOT", InstallRoot);
+    }
 
     public void Dispose()
     {
