@@ -1,0 +1,150 @@
+using System.IO.Compression;
+using System.Text;
+using Newtonsoft.Json;
+using Plugin.Platform.Update.Internal;
+using Plugin.Platform.Update.Services;
+using SDM.Core.Update;
+using SDM.Flow.Abstractions;
+
+namespace Plugin.Platform.Update.Tests;
+
+/// <summary>
+/// Each test runs against its own signed feed and host, with version 1.0.0 installed and an
+/// updater that writes its arguments to args.txt in its working folder.
+/// </summary>
+public sealed class UpdateInstallTests : IDisposable
+{
+    private readonly SignedFeed _feed = new();
+    private readonly TestHost _host;
+    private readonly AppUpdateService _service;
+    private readonly string _envelope;
+
+    public UpdateInstallTests()
+    {
+        TestHost.WriteInstall("1.0.0");
+        var updater = Path.Combine(TestHost.InstallRoot, "Updater", "SDM.Updater.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(updater)!);
+        File.WriteAllText(updater, "#!/bin/sh\nprintf '%s\\n' \"$@\" > args.tmp && mv args.tmp args.txt\n");
+        File.SetUnixFileMode(updater, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        _host = new TestHost(_feed.BaseUrl);
+        _service = _host.Container.Resolve<AppUpdateService>();
+        _envelope = _feed.Publish("1.2.0");
+    }
+
+    public void Dispose()
+    {
+        _host.Dispose();
+        _feed.Dispose();
+    }
+
+    [Fact]
+    public async Task InstallBacksUpWritesThePlanStartsTheUpdaterAndHoldsTheLease()
+    {
+        var paths = _host.Paths;
+        WriteFile(paths.GetCfgRootPath(), "draft.tmp");
+        WriteFile(paths.GetDataPath(), "recipes.db");
+        WriteFile(paths.GetDataPath(), "part.download");
+        WriteFile(paths.GetDataPath(), "old.bak");
+        WriteFile(paths.GetDataPath(), "uplink", "queue.json");
+        WriteFile(paths.GetApplicationStatePath("License"), "license.dat");
+        await _service.CheckNowAsync();
+
+        var outcome = await _service.PrepareAndLaunchAsync();
+
+        Assert.True(outcome.Success, outcome.Message);
+        var workRoot = Assert.Single(Directory.GetDirectories(paths.GetStatePath("Updates")));
+        var planPath = Path.Combine(workRoot, "update-plan.json");
+        Assert.Equal(["--plan", planPath], await ReadUpdaterArgumentsAsync(Path.Combine(workRoot, "helper", "args.txt")));
+        var plan = JsonConvert.DeserializeObject<UpdateApplicationPlan>(File.ReadAllText(planPath))!;
+        Assert.Equal(TestHost.InstallRoot, plan.InstallRoot);
+        Assert.Equal(_feed.Package, File.ReadAllBytes(plan.PackagePath));
+        Assert.Equal(Encoding.UTF8.GetBytes(_envelope), File.ReadAllBytes(plan.EnvelopePath));
+        Assert.Equal(paths.GetBackupPath("Updates", Path.GetFileName(workRoot)), plan.BackupRoot);
+        Assert.Equal(Path.Combine(workRoot, "result.json"), plan.ResultPath);
+        Assert.Equal(Path.Combine(workRoot, "health.ok"), plan.HealthMarkerPath);
+        Assert.Equal(
+            File.ReadAllText(Path.Combine(TestHost.InstallRoot, "Resources", "UpdatePublicKey.pem")),
+            File.ReadAllText(plan.PublicKeyPath));
+        Assert.Equal("stable", plan.ExpectedChannel);
+
+        using (var backup = ZipFile.OpenRead(Path.Combine(plan.BackupRoot, "pre-update-data.zip")))
+        {
+            Assert.Equal(
+                ["Config/App.json", "Data/recipes.db", "State/License/license.dat"],
+                backup.Entries.Select(entry => entry.FullName).Order());
+        }
+
+        Assert.Throws<InvalidOperationException>(() => _host.CriticalOperations.BeginOperation("SaveRecipe"));
+        _service.Dispose();
+        _host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
+    }
+
+    [Fact]
+    public async Task InstallIsRefusedWithoutAVerifiedReleaseOrWhileTheGateIsClosed()
+    {
+        Assert.Equal("没有已验证的可用更新。", (await _service.PrepareAndLaunchAsync()).Message);
+
+        await _service.CheckNowAsync();
+        _host.Flow.State = FlowEngineState.Running;
+        using var save = _host.CriticalOperations.BeginOperation("SaveRecipe");
+        var outcome = await _service.PrepareAndLaunchAsync();
+
+        Assert.False(outcome.Success);
+        Assert.Equal("Flow 状态为 Running（流程运行中不可更新）；关键操作进行中：SaveRecipe", outcome.Message);
+        Assert.DoesNotContain("/update/stable/sdm-update.zip", _feed.Requests);
+    }
+
+    [Fact]
+    public async Task FailedPreparationTakesOrReleasesNoLease()
+    {
+        await _service.CheckNowAsync();
+        _feed.Files["/update/stable/sdm-update.zip"] = Encoding.UTF8.GetBytes("SDM update packagE");
+
+        var download = await _service.PrepareAndLaunchAsync();
+
+        Assert.Equal("准备更新失败[Download]：下载包大小或 SHA256 不匹配。", download.Message);
+        _host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
+
+        _feed.Files["/update/stable/sdm-update.zip"] = _feed.Package;
+        Directory.Delete(Path.Combine(TestHost.InstallRoot, "Updater"), recursive: true);
+        var copy = await _service.PrepareAndLaunchAsync();
+
+        Assert.Equal("准备更新失败[CopyUpdater]：安装实例缺少 Updater 目录。", copy.Message);
+        _host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
+    }
+
+    [Fact]
+    public async Task OnlySharingViolationsAreRetried()
+    {
+        var attempts = 0;
+        await UpdateFileIo.ExecuteWithSharingRetryAsync(_ =>
+        {
+            if (++attempts < 3)
+                throw new IOException("locked", 32);
+            return Task.CompletedTask;
+        }, CancellationToken.None);
+        Assert.Equal(3, attempts);
+
+        attempts = 0;
+        await Assert.ThrowsAsync<IOException>(() => UpdateFileIo.ExecuteWithSharingRetryAsync(_ =>
+        {
+            attempts++;
+            throw new IOException("disk full", 112);
+        }, CancellationToken.None));
+        Assert.Equal(1, attempts);
+    }
+
+    private static void WriteFile(params string[] path)
+    {
+        var file = Path.Combine(path);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, file);
+    }
+
+    private static async Task<string[]> ReadUpdaterArgumentsAsync(string path)
+    {
+        for (var wait = 0; wait < 100 && !File.Exists(path); wait++)
+            await Task.Delay(100);
+        return File.ReadAllLines(path);
+    }
+}
