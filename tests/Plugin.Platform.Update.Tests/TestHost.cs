@@ -1,14 +1,12 @@
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using Plugin.Platform.Update.Services;
 using Prism.Dialogs;
-using Prism.Events;
 using Prism.Ioc;
 using SDM.Core.Abstractions;
-using SDM.Core.Cfg;
 using SDM.Core.Update;
 using SDM.Flow.Abstractions;
 using SDM.Plugin.SDK.Registration;
-using SDM.UI.Foundation.Localization;
 
 // The install layout, the public key and SDM_INSTALL_ROOT belong to the test program's folder, so
 // the tests run one at a time.
@@ -25,7 +23,12 @@ internal sealed class TestHost : IDisposable
     public TestHost(string? updateBaseUrl = null)
     {
         Root = Directory.CreateTempSubdirectory("sdm-update-").FullName;
-        Paths = new StoragePathService(Root);
+        Container.Populate(new ServiceCollection().AddHostServices(Root, new NoDialogs()));
+        var module = new UpdateModule();
+        module.RegisterTypes(Container);
+        module.OnInitialized(Container);
+
+        Paths = Container.Resolve<IStoragePathService>();
         if (updateBaseUrl != null)
         {
             Directory.CreateDirectory(Paths.GetCfgRootPath());
@@ -33,28 +36,13 @@ internal sealed class TestHost : IDisposable
                 Path.Combine(Paths.GetCfgRootPath(), "App.json"),
                 JsonConvert.SerializeObject(new { UpdateBaseUrl = updateBaseUrl }));
         }
-
-        var services = new ServiceCollection();
-        services.AddSingleton<IStoragePathService>(Paths);
-        services.AddSingleton<ICfgFile, JsonCfgFile>();
-        services.AddSingleton<ILogService>(new FileLogService(Path.Combine(Root, "Logs", "sdm.log")));
-        services.AddSingleton<ICriticalOperationRegistry>(CriticalOperations);
-        services.AddSingleton<IFlowSystem>(Flow);
-        services.AddSingleton<IEventAggregator, EventAggregator>();
-        services.AddSingleton<ILocalizationService, LocalizationService>();
-        services.AddSingleton<IDialogService, NoDialogs>();
-        Container.Populate(services);
-
-        var module = new UpdateModule();
-        module.RegisterTypes(Container);
-        module.OnInitialized(Container);
     }
 
     public string Root { get; }
-    public StoragePathService Paths { get; }
+    public IStoragePathService Paths { get; }
     public ServiceContainer Container { get; } = new();
-    public FlowSystem Flow { get; } = new();
-    public CriticalOperationRegistry CriticalOperations { get; } = new();
+    public FlowSystem Flow => Container.Resolve<FlowSystem>();
+    public CriticalOperationRegistry CriticalOperations => Container.Resolve<CriticalOperationRegistry>();
 
     /// <summary>The test program's folder, where the install layout is written.</summary>
     public static string InstallRoot => AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
@@ -90,5 +78,26 @@ internal sealed class TestHost : IDisposable
     {
         public Task<DialogResult> ShowAsync(DialogKind kind, string message, string title) =>
             Task.FromResult(new DialogResult(ButtonResult.Cancel));
+    }
+}
+
+/// <summary>Each test runs against its own signed feed and host, with version 1.0.0 installed.</summary>
+public abstract class FeedTests : IDisposable
+{
+    private protected FeedTests()
+    {
+        TestHost.WriteInstall("1.0.0");
+        Host = new TestHost(Feed.BaseUrl);
+        Service = Host.Container.Resolve<AppUpdateService>();
+    }
+
+    private protected SignedFeed Feed { get; } = new();
+    private protected TestHost Host { get; }
+    private protected AppUpdateService Service { get; }
+
+    public void Dispose()
+    {
+        Host.Dispose();
+        Feed.Dispose();
     }
 }

@@ -6,35 +6,17 @@ using SDM.Plugin.SDK;
 
 namespace Plugin.Platform.Update.Tests;
 
-/// <summary>Each test runs against its own signed feed and host, with version 1.0.0 installed.</summary>
-public sealed class UpdateCheckTests : IDisposable
+public sealed class UpdateCheckTests : FeedTests
 {
-    private readonly SignedFeed _feed = new();
-    private readonly TestHost _host;
-    private readonly AppUpdateService _service;
-
-    public UpdateCheckTests()
-    {
-        TestHost.WriteInstall("1.0.0");
-        _host = new TestHost(_feed.BaseUrl);
-        _service = _host.Container.Resolve<AppUpdateService>();
-    }
-
-    public void Dispose()
-    {
-        _host.Dispose();
-        _feed.Dispose();
-    }
-
     [Fact]
     public async Task NewerSignedReleaseIsFoundAndAnnouncedOncePerVersion()
     {
         var announced = new List<UpdateRelease>();
-        _service.UpdateAvailable += announced.Add;
-        _feed.Publish("1.2.0");
+        Service.UpdateAvailable += announced.Add;
+        Feed.Publish("1.2.0");
 
-        var first = await _service.CheckNowAsync();
-        var second = await _service.CheckNowAsync();
+        var first = await Service.CheckNowAsync();
+        var second = await Service.CheckNowAsync();
 
         Assert.True(first.Success);
         Assert.True(first.UpdateAvailable);
@@ -42,24 +24,24 @@ public sealed class UpdateCheckTests : IDisposable
         Assert.Equal("1.2.0", first.Release!.Version);
         Assert.Equal("SDM 1.2.0 更新说明", first.Release.ReleaseNotes["zh-CN"]);
         Assert.True(second.UpdateAvailable);
-        Assert.Equal("1.2.0", _service.AvailableRelease!.Version);
+        Assert.Equal("1.2.0", Service.AvailableRelease!.Version);
         Assert.Equal("1.2.0", Assert.Single(announced).Version);
     }
 
     [Fact]
     public async Task SameVersionAsInstalledIsUpToDateAndClearsTheRelease()
     {
-        _feed.Publish("1.2.0");
-        await _service.CheckNowAsync();
+        Feed.Publish("1.2.0");
+        await Service.CheckNowAsync();
 
-        _feed.Publish("1.0.0");
-        var outcome = await _service.CheckNowAsync();
+        Feed.Publish("1.0.0");
+        var outcome = await Service.CheckNowAsync();
 
         Assert.True(outcome.Success);
         Assert.False(outcome.UpdateAvailable);
         Assert.Equal("当前已是最新版本。", outcome.Message);
-        Assert.Null(_service.AvailableRelease);
-        Assert.Equal("没有已验证的可用更新。", (await _service.PrepareAndLaunchAsync()).Message);
+        Assert.Null(Service.AvailableRelease);
+        Assert.Equal("没有已验证的可用更新。", (await Service.PrepareAndLaunchAsync()).Message);
     }
 
     public static TheoryData<string, Action<JObject>?, bool, string> Refusals => new()
@@ -81,45 +63,45 @@ public sealed class UpdateCheckTests : IDisposable
     public async Task RefusedManifestKeepsNoRelease(string name, Action<JObject>? change, bool tamper, string reason)
     {
         TestHost.WriteInstall("1.0.0", versionFloor: "1.6.0");
-        _feed.Publish("2.0.0", change, tamper);
+        Feed.Publish("2.0.0", change, tamper);
 
-        var outcome = await _service.CheckNowAsync();
+        var outcome = await Service.CheckNowAsync();
 
         Assert.False(outcome.Success, name);
         Assert.Equal(reason, outcome.Message);
         Assert.Null(outcome.Release);
-        Assert.Null(_service.AvailableRelease);
+        Assert.Null(Service.AvailableRelease);
     }
 
     [Fact]
     public async Task UnpublishedChannelAndMissingInstallRootAreReported()
     {
 
-        Assert.Equal("更新渠道尚未发布清单。", (await _service.CheckNowAsync()).Message);
+        Assert.Equal("更新渠道尚未发布清单。", (await Service.CheckNowAsync()).Message);
 
         Environment.SetEnvironmentVariable("SDM_INSTALL_ROOT", null);
-        _feed.Requests.Clear();
-        var outcome = await _service.CheckNowAsync();
+        Feed.Requests.Clear();
+        var outcome = await Service.CheckNowAsync();
 
         Assert.False(outcome.Success);
         Assert.Equal("未设置 SDM_INSTALL_ROOT；当前不是正式安装实例。", outcome.Message);
-        Assert.Empty(_feed.Requests);
+        Assert.Empty(Feed.Requests);
     }
 
     [Fact]
     public async Task BackgroundCheckRunsAfterTheFirstDelayAndStopsAtOnce()
     {
-        var participant = _host.Container.Resolve<ISdmRuntimeParticipant>();
-        _feed.Publish("1.2.0");
+        var participant = Host.Container.Resolve<ISdmRuntimeParticipant>();
+        Feed.Publish("1.2.0");
 
         var clock = Stopwatch.StartNew();
         await participant.StartAsync(CancellationToken.None);
-        while (_service.AvailableRelease is null && clock.Elapsed < TimeSpan.FromSeconds(60))
+        while (Service.AvailableRelease is null && clock.Elapsed < TimeSpan.FromSeconds(60))
             await Task.Delay(200);
 
         Assert.InRange(clock.Elapsed, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(60));
-        Assert.Equal("1.2.0", _service.AvailableRelease?.Version);
-        Assert.Equal(["/update/stable/manifest.json"], _feed.Requests);
+        Assert.Equal("1.2.0", Service.AvailableRelease?.Version);
+        Assert.Equal(["/update/stable/manifest.json"], Feed.Requests);
 
         clock.Restart();
         await participant.StopAsync(CancellationToken.None);

@@ -8,48 +8,33 @@ using SDM.Flow.Abstractions;
 
 namespace Plugin.Platform.Update.Tests;
 
-/// <summary>
-/// Each test runs against its own signed feed and host, with version 1.0.0 installed and an
-/// updater that writes its arguments to args.txt in its working folder.
-/// </summary>
-public sealed class UpdateInstallTests : IDisposable
+/// <summary>With an updater that writes its arguments to args.txt in its working folder.</summary>
+public sealed class UpdateInstallTests : FeedTests
 {
-    private readonly SignedFeed _feed = new();
-    private readonly TestHost _host;
-    private readonly AppUpdateService _service;
     private readonly string _envelope;
 
     public UpdateInstallTests()
     {
-        TestHost.WriteInstall("1.0.0");
         var updater = Path.Combine(TestHost.InstallRoot, "Updater", "SDM.Updater.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(updater)!);
         File.WriteAllText(updater, "#!/bin/sh\nprintf '%s\\n' \"$@\" > args.tmp && mv args.tmp args.txt\n");
         File.SetUnixFileMode(updater, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        _host = new TestHost(_feed.BaseUrl);
-        _service = _host.Container.Resolve<AppUpdateService>();
-        _envelope = _feed.Publish("1.2.0");
-    }
-
-    public void Dispose()
-    {
-        _host.Dispose();
-        _feed.Dispose();
+        _envelope = Feed.Publish("1.2.0");
     }
 
     [Fact]
     public async Task InstallBacksUpWritesThePlanStartsTheUpdaterAndHoldsTheLease()
     {
-        var paths = _host.Paths;
+        var paths = Host.Paths;
         WriteFile(paths.GetCfgRootPath(), "draft.tmp");
         WriteFile(paths.GetDataPath(), "recipes.db");
         WriteFile(paths.GetDataPath(), "part.download");
         WriteFile(paths.GetDataPath(), "old.bak");
         WriteFile(paths.GetDataPath(), "uplink", "queue.json");
         WriteFile(paths.GetApplicationStatePath("License"), "license.dat");
-        await _service.CheckNowAsync();
+        await Service.CheckNowAsync();
 
-        var outcome = await _service.PrepareAndLaunchAsync();
+        var outcome = await Service.PrepareAndLaunchAsync();
 
         Assert.True(outcome.Success, outcome.Message);
         var workRoot = Assert.Single(Directory.GetDirectories(paths.GetStatePath("Updates")));
@@ -57,7 +42,7 @@ public sealed class UpdateInstallTests : IDisposable
         Assert.Equal(["--plan", planPath], await ReadUpdaterArgumentsAsync(Path.Combine(workRoot, "helper", "args.txt")));
         var plan = JsonConvert.DeserializeObject<UpdateApplicationPlan>(File.ReadAllText(planPath))!;
         Assert.Equal(TestHost.InstallRoot, plan.InstallRoot);
-        Assert.Equal(_feed.Package, File.ReadAllBytes(plan.PackagePath));
+        Assert.Equal(Feed.Package, File.ReadAllBytes(plan.PackagePath));
         Assert.Equal(Encoding.UTF8.GetBytes(_envelope), File.ReadAllBytes(plan.EnvelopePath));
         Assert.Equal(paths.GetBackupPath("Updates", Path.GetFileName(workRoot)), plan.BackupRoot);
         Assert.Equal(Path.Combine(workRoot, "result.json"), plan.ResultPath);
@@ -74,43 +59,43 @@ public sealed class UpdateInstallTests : IDisposable
                 backup.Entries.Select(entry => entry.FullName).Order());
         }
 
-        Assert.Throws<InvalidOperationException>(() => _host.CriticalOperations.BeginOperation("SaveRecipe"));
-        _service.Dispose();
-        _host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
+        Assert.Throws<InvalidOperationException>(() => Host.CriticalOperations.BeginOperation("SaveRecipe"));
+        Service.Dispose();
+        Host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
     }
 
     [Fact]
     public async Task InstallIsRefusedWithoutAVerifiedReleaseOrWhileTheGateIsClosed()
     {
-        Assert.Equal("没有已验证的可用更新。", (await _service.PrepareAndLaunchAsync()).Message);
+        Assert.Equal("没有已验证的可用更新。", (await Service.PrepareAndLaunchAsync()).Message);
 
-        await _service.CheckNowAsync();
-        _host.Flow.State = FlowEngineState.Running;
-        using var save = _host.CriticalOperations.BeginOperation("SaveRecipe");
-        var outcome = await _service.PrepareAndLaunchAsync();
+        await Service.CheckNowAsync();
+        Host.Flow.State = FlowEngineState.Running;
+        using var save = Host.CriticalOperations.BeginOperation("SaveRecipe");
+        var outcome = await Service.PrepareAndLaunchAsync();
 
         Assert.False(outcome.Success);
         Assert.Equal("Flow 状态为 Running（流程运行中不可更新）；关键操作进行中：SaveRecipe", outcome.Message);
-        Assert.DoesNotContain("/update/stable/sdm-update.zip", _feed.Requests);
+        Assert.DoesNotContain("/update/stable/sdm-update.zip", Feed.Requests);
     }
 
     [Fact]
     public async Task FailedPreparationTakesOrReleasesNoLease()
     {
-        await _service.CheckNowAsync();
-        _feed.Files["/update/stable/sdm-update.zip"] = Encoding.UTF8.GetBytes("SDM update packagE");
+        await Service.CheckNowAsync();
+        Feed.Files["/update/stable/sdm-update.zip"] = Encoding.UTF8.GetBytes("SDM update packagE");
 
-        var download = await _service.PrepareAndLaunchAsync();
+        var download = await Service.PrepareAndLaunchAsync();
 
         Assert.Equal("准备更新失败[Download]：下载包大小或 SHA256 不匹配。", download.Message);
-        _host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
+        Host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
 
-        _feed.Files["/update/stable/sdm-update.zip"] = _feed.Package;
+        Feed.Files["/update/stable/sdm-update.zip"] = Feed.Package;
         Directory.Delete(Path.Combine(TestHost.InstallRoot, "Updater"), recursive: true);
-        var copy = await _service.PrepareAndLaunchAsync();
+        var copy = await Service.PrepareAndLaunchAsync();
 
         Assert.Equal("准备更新失败[CopyUpdater]：安装实例缺少 Updater 目录。", copy.Message);
-        _host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
+        Host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
     }
 
     [Fact]
