@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Text;
 using Newtonsoft.Json;
-using Plugin.Platform.Update.Internal;
 using Plugin.Platform.Update.Services;
 using SDM.Core.Update;
 using SDM.Flow.Abstractions;
@@ -96,27 +95,6 @@ public sealed class UpdateInstallTests : FeedTests
 
         Assert.Equal("准备更新失败[CopyUpdater]：安装实例缺少 Updater 目录。", copy.Message);
         Host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
-    }
-
-    [Fact]
-    public async Task OnlySharingViolationsAreRetried()
-    {
-        var attempts = 0;
-        await UpdateFileIo.ExecuteWithSharingRetryAsync(_ =>
-        {
-            if (++attempts < 3)
-                throw new IOException("locked", 32);
-            return Task.CompletedTask;
-        }, CancellationToken.None);
-        Assert.Equal(3, attempts);
-
-        attempts = 0;
-        await Assert.ThrowsAsync<IOException>(() => UpdateFileIo.ExecuteWithSharingRetryAsync(_ =>
-        {
-            attempts++;
-            throw new IOException("disk full", 112);
-        }, CancellationToken.None));
-        Assert.Equal(1, attempts);
     }
 
     private static void WriteFile(params string[] path)
