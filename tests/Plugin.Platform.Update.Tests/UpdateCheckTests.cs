@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Newtonsoft.Json.Linq;
-using Plugin.Platform.Update.Services;
 using SDM.Core.Update;
 using SDM.Plugin.SDK;
 

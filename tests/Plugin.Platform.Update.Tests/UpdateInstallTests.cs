@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Text;
 using Newtonsoft.Json;
-using Plugin.Platform.Update.Services;
 using SDM.Core.Update;
 using SDM.Flow.Abstractions;
 
