@@ -345,6 +345,13 @@ public sealed class AppUpdateService : IDisposable
             _logger.Error($"[Update] {message}", ex);
             return new UpdateLaunchOutcome(false, message);
         }
+        catch (OperationCanceledException)
+        {
+            // A cancelled attempt releases the lease too; the cancellation still reaches the caller.
+            _quiescenceLease?.Dispose();
+            _quiescenceLease = null;
+            throw;
+        }
     }
 
     private async Task BackgroundLoopAsync(CancellationToken cancellationToken)

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using Newtonsoft.Json;
@@ -93,6 +94,24 @@ public sealed class UpdateInstallTests : FeedTests
         var copy = await Service.PrepareAndLaunchAsync();
 
         Assert.Equal("准备更新失败[CopyUpdater]：安装实例缺少 Updater 目录。", copy.Message);
+        Host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
+    }
+
+    [Fact]
+    public async Task CancellingAfterTheLeaseIsTakenReleasesIt()
+    {
+        var pipe = Path.Combine(Host.Paths.GetDataPath(), "recipes.db");
+        Directory.CreateDirectory(Host.Paths.GetDataPath());
+        Process.Start("mkfifo", pipe).WaitForExit();
+        await Service.CheckNowAsync();
+        using var cancel = new CancellationTokenSource();
+
+        var install = Service.PrepareAndLaunchAsync(cancel.Token);
+        // Opening the pipe to write waits until the backup, after the lease, opens it to read.
+        await using (await Task.Run(() => new FileStream(pipe, FileMode.Open, FileAccess.Write)).WaitAsync(TimeSpan.FromSeconds(30)))
+            cancel.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => install);
         Host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
     }
 
