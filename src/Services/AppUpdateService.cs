@@ -331,7 +331,8 @@ public sealed class AppUpdateService : IDisposable
         }
         catch (Exception ex) when (
             ex is HttpRequestException or IOException or UnauthorizedAccessException or
-                InvalidDataException or CryptographicException or InvalidOperationException)
+                InvalidDataException or CryptographicException or InvalidOperationException or
+                System.ComponentModel.Win32Exception)
         {
             // The lease is released only on failure. On success it stays held until Dispose, so
             // critical writes stay blocked until the host exits.

@@ -90,6 +90,12 @@ public sealed class UpdateInstallTests : FeedTests
         Host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
 
         Feed.Files["/update/stable/sdm-update.zip"] = Feed.Package;
+        File.Delete(Path.Combine(TestHost.InstallRoot, "Updater", "SDM.Updater.exe"));
+        var launch = await Service.PrepareAndLaunchAsync();
+
+        Assert.StartsWith("准备更新失败[Launch]：", launch.Message);
+        Host.CriticalOperations.BeginOperation("SaveRecipe").Dispose();
+
         Directory.Delete(Path.Combine(TestHost.InstallRoot, "Updater"), recursive: true);
         var copy = await Service.PrepareAndLaunchAsync();
 
