@@ -197,7 +197,11 @@ public sealed class AppUpdateService : IDisposable
     public async Task<UpdateLaunchOutcome> PrepareAndLaunchAsync(
         CancellationToken cancellationToken = default)
     {
-        if (AvailableRelease == null || string.IsNullOrWhiteSpace(_verifiedEnvelopeJson))
+        // Read once, so a background check that replaces or clears the release meanwhile does not
+        // change this attempt.
+        var release = AvailableRelease;
+        var verifiedEnvelopeJson = _verifiedEnvelopeJson;
+        if (release == null || string.IsNullOrWhiteSpace(verifiedEnvelopeJson))
         {
             return new UpdateLaunchOutcome(false, "没有已验证的可用更新。");
         }
@@ -227,18 +231,18 @@ public sealed class AppUpdateService : IDisposable
             var envelopePath = Path.Combine(workRoot, "manifest.json");
             File.WriteAllText(
                 envelopePath,
-                _verifiedEnvelopeJson,
+                verifiedEnvelopeJson,
                 new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
 
-            var packagePath = Path.Combine(workRoot, AvailableRelease.Package.FileName);
+            var packagePath = Path.Combine(workRoot, release.Package.FileName);
             stage = "Download";
             await DownloadPackageAsync(
-                AvailableRelease.Package.Url,
+                release.Package.Url,
                 packagePath,
                 cancellationToken).ConfigureAwait(false);
             // Both size and SHA-256 must match the signed values. A mismatch throws
             // InvalidDataException, which the catch below turns into a Download stage failure.
-            VerifyDownloadedPackage(packagePath, AvailableRelease.Package);
+            VerifyDownloadedPackage(packagePath, release.Package);
 
             // The gate is evaluated a second time because the download can take long enough for
             // the state it checked to change; a release is only applied if both evaluations allow
@@ -257,7 +261,7 @@ public sealed class AppUpdateService : IDisposable
             // a field so it stays held after this method returns, while the updater process
             // replaces files.
             if (_criticalOperations == null || !_criticalOperations.TryBeginQuiescence(
-                    $"ApplyUpdate:{AvailableRelease.Version}",
+                    $"ApplyUpdate:{release.Version}",
                     out _quiescenceLease,
                     out quiescenceBlockers))
             {
@@ -324,7 +328,7 @@ public sealed class AppUpdateService : IDisposable
             }
 
             _logger.Info(
-                $"[Update] 已提交更新事务 {transactionId}，目标版本 {AvailableRelease.Version}");
+                $"[Update] 已提交更新事务 {transactionId}，目标版本 {release.Version}");
             return new UpdateLaunchOutcome(
                 true,
                 "更新事务已提交，软件即将退出并应用更新。");
