@@ -189,10 +189,9 @@ public sealed class UpdateViewModel : SecuredObservableObject
             Plugin.Platform.Update.Services.UpdateReleaseNotes.ResolveText(release), 280);
         if (string.IsNullOrWhiteSpace(notes))
             return string.Format(Loc.T("Update.Confirm.Format", "将更新到 {0}。流程未运行且无关键写入时将退出并应用更新。继续？"), release.Version);
-        var safeNotes = notes.Replace("{", "{{", StringComparison.Ordinal).Replace("}", "}}", StringComparison.Ordinal);
         return string.Format(Loc.T("Update.Confirm.WithNotes.Format",
                 "将更新到 {0}。\n\n更新说明：\n{1}\n\n流程未运行且无关键写入时将退出并应用更新。继续？"),
-            release.Version, safeNotes);
+            release.Version, notes);
     }
 
     private void OpenReleaseNotes()
