@@ -73,13 +73,13 @@ public class UpdateModule : IModule
 internal sealed class UpdateRuntimeParticipant : ISdmRuntimeParticipant
 {
     private readonly AppUpdateService _updateService;
-    private readonly IEnumerable<SDM.Core.Abstractions.IStoragePathService> _storagePathServices;
+    private readonly IEnumerable<IStoragePathService> _storagePathServices;
     private readonly Prism.Dialogs.IDialogService _dialogService;
     private readonly IEventAggregator _eventAggregator;
 
     public UpdateRuntimeParticipant(
         AppUpdateService updateService,
-        IEnumerable<SDM.Core.Abstractions.IStoragePathService> storagePathServices,
+        IEnumerable<IStoragePathService> storagePathServices,
         Prism.Dialogs.IDialogService dialogService,
         IEventAggregator eventAggregator)
     {
@@ -179,10 +179,10 @@ internal sealed class UpdateRuntimeParticipant : ISdmRuntimeParticipant
             var text = release.Mandatory
                 ? string.Format(Loc.T("Update.Toast.Mandatory.Format", "发现重要更新 SDM {0}，建议尽快在“系统设置 → 软件更新”中安装。"), release.Version)
                 : string.Format(Loc.T("Update.Toast.Available.Format", "发现新版本 SDM {0}，可在“系统设置 → 软件更新”中安装。"), release.Version);
-            var releaseNotes = Plugin.Platform.Update.Services.UpdateReleaseNotes.ResolveText(release);
+            var releaseNotes = UpdateReleaseNotes.ResolveText(release);
             // The first non-blank line of the summary is used, with leading '-', '*', '#' and
             // spaces stripped. For example, "## Fixes" becomes "Fixes".
-            var firstLine = Plugin.Platform.Update.Services.UpdateReleaseNotes.Summarize(releaseNotes, 96)
+            var firstLine = UpdateReleaseNotes.Summarize(releaseNotes, 96)
                 .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(line => line.TrimStart('-', '*', '#', ' '))
                 .FirstOrDefault(line => !string.IsNullOrWhiteSpace(line));

@@ -69,8 +69,8 @@ public sealed class UpdateViewModel : SecuredObservableObject
 
     private void ApplyReleaseNotes(UpdateRelease release)
     {
-        ReleaseNotesText = Plugin.Platform.Update.Services.UpdateReleaseNotes.ResolveText(release);
-        ReleaseNotesUrl = Plugin.Platform.Update.Services.UpdateReleaseNotes.TryGetBrowserUrl(release, out var url)
+        ReleaseNotesText = UpdateReleaseNotes.ResolveText(release);
+        ReleaseNotesUrl = UpdateReleaseNotes.TryGetBrowserUrl(release, out var url)
             ? url : string.Empty;
         // Asks WPF to re-query CanExecute so the open-notes command follows HasReleaseNotesUrl.
         CommandManager.InvalidateRequerySuggested();
@@ -185,8 +185,8 @@ public sealed class UpdateViewModel : SecuredObservableObject
 
     private static string BuildConfirmMessage(UpdateRelease release)
     {
-        var notes = Plugin.Platform.Update.Services.UpdateReleaseNotes.Summarize(
-            Plugin.Platform.Update.Services.UpdateReleaseNotes.ResolveText(release), 280);
+        var notes = UpdateReleaseNotes.Summarize(
+            UpdateReleaseNotes.ResolveText(release), 280);
         if (string.IsNullOrWhiteSpace(notes))
             return string.Format(Loc.T("Update.Confirm.Format", "将更新到 {0}。流程未运行且无关键写入时将退出并应用更新。继续？"), release.Version);
         return string.Format(Loc.T("Update.Confirm.WithNotes.Format",
@@ -200,7 +200,7 @@ public sealed class UpdateViewModel : SecuredObservableObject
         // UseShellExecute must be true for a URL to open in the default browser. Without it,
         // Process.Start treats the URL as an executable.
         try { Process.Start(new ProcessStartInfo(ReleaseNotesUrl) { UseShellExecute = true }); }
-        catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or UriFormatException)
+        catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or UriFormatException)
         {
             var message = Loc.T("Update.Error.OpenReleaseNotesUrl", "无法打开更新说明链接。");
             _toastService?.PublishToast(message + " " + ex.Message, ToastLevel.Warning, 5000);
