@@ -608,8 +608,7 @@ public sealed class AppUpdateService : IDisposable
     {
         // The key is resolved next to the plugin assembly, not the install root.
         var root = Path.GetDirectoryName(typeof(UpdateModule).Assembly.Location)!;
-        var path = Path.Combine(root, "Resources", "UpdatePublicKey.pem");
-        return path;
+        return Path.Combine(root, "Resources", "UpdatePublicKey.pem");
     }
 
     internal static bool IsHealthCheckProcess()
